@@ -414,7 +414,7 @@ namespace ZKBridge
 
                                         if (string.IsNullOrWhiteSpace(tplB64) || tplB64.Length < 20) continue;
 
-                                        var decoded = tryDecode(tplB64);
+                                        var decoded = TryDecodeTpl(tplB64);
                                         if (decoded != null)
                                         {
                                             fresh.Add(new BaseRec { Id = id, Tpl = decoded, Row = obj });
