@@ -2,9 +2,12 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Text.Json;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace ZKBridge.Tests
@@ -26,7 +29,7 @@ namespace ZKBridge.Tests
 
             (stdout, _, code) = Run(Finger(0), "capture", "--with-image");
             Assert.Equal(0, code);
-            var json = JsonDocument.Parse(stdout).RootElement;
+            var json = Json(stdout);
             Assert.Equal(1024, Convert.FromBase64String(json.GetProperty("template").GetString()).Length);
             string png = json.GetProperty("png").GetString();
             Assert.StartsWith("data:image/png;base64,", png);
@@ -35,7 +38,151 @@ namespace ZKBridge.Tests
             Assert.Equal(H, BigEndian(bytes, 20));
         }
 
+        [Fact]
+        public void MatchTellsOneFingerFromTwo()
+        {
+            string a1 = Template(Finger(0)), a2 = Template(Finger(0, 2)), b = Template(Finger(1));
+            Assert.Equal("OK", Json(Run(Finger(0), "match", "--a", a1, "--b", a2).Out).GetProperty("result").GetString());
+            Assert.Equal("LOW_MATCH", Json(Run(Finger(0), "match", "--a", a1, "--b", b).Out).GetProperty("result").GetString());
+
+            var (_, stderr, code) = Run(Finger(0), "match", "--a", a1, "--b", "no es base64!");
+            Assert.Equal(9, code);
+            Assert.StartsWith("ERR:", stderr);
+        }
+
+        [Fact]
+        public void VerifyAcceptsTheReferenceFingerOnly()
+        {
+            string refA = Template(Finger(0));
+            var ok = Json(Run(Finger(0, 2), "verify", "--ref", refA, "--min", "80").Out);
+            Assert.Equal("OK", ok.GetProperty("result").GetString());
+            Assert.True(ok.GetProperty("score").GetInt32() >= 80);
+            Assert.Equal("LOW_MATCH", Json(Run(Finger(1), "verify", "--ref", refA, "--min", "80").Out).GetProperty("result").GetString());
+
+            var twice = Json(Run(Fingers(Finger(0, 2), Finger(0)), "verify", "--ref", refA, "--repeat", "2", "--with-image").Out);
+            Assert.Equal("OK", twice.GetProperty("result").GetString());
+            Assert.True(twice.GetProperty("stabilityScore").GetInt32() >= 70);
+            Assert.StartsWith("data:image/png;base64,", twice.GetProperty("png").GetString());
+            Assert.StartsWith("data:image/png;base64,", twice.GetProperty("png2").GetString());
+
+            var (_, stderr, code) = Run(Finger(0), "verify");
+            Assert.Equal(9, code);
+            Assert.Contains("ERR:verify requiere --ref", stderr);
+        }
+
+        [Fact]
+        public void EnrollMergesAgreeingReadingsAndRejectsDisagreeingOnes()
+        {
+            var ok = Json(Run(Fingers(Finger(0), Finger(0, 2), Finger(0)), "enroll", "--id", "5").Out);
+            Assert.Equal("OK", ok.GetProperty("result").GetString());
+            Assert.Equal("5", ok.GetProperty("id").GetString());
+            var match = Json(Run(Finger(0), "match", "--a", ok.GetProperty("template").GetString(), "--b", Template(Finger(0, 2))).Out);
+            Assert.Equal("OK", match.GetProperty("result").GetString());
+
+            var fail = Json(Run(Fingers(Finger(0), Finger(1), Finger(2)), "enroll", "--id", "5").Out);
+            Assert.Equal("FAIL", fail.GetProperty("result").GetString());
+            Assert.Equal("LOW_STABILITY", fail.GetProperty("reason").GetString());
+            Assert.Equal(new[] { "score12", "score13", "score23" }, fail.GetProperty("scores").EnumerateObject().Select(p => p.Name));
+
+            // Con --readings 2 solo se toman dos lecturas: el tercer dedo, distinto, no cuenta
+            var two = Json(Run(Fingers(Finger(0), Finger(0, 2), Finger(1)), "enroll", "--id", "5", "--readings", "2").Out);
+            Assert.Equal("OK", two.GetProperty("result").GetString());
+            Assert.Equal(new[] { "score12" }, two.GetProperty("scores").EnumerateObject().Select(p => p.Name));
+        }
+
+        [Fact]
+        public void IdentifyAnswersTheUserIdOfTheProbe()
+        {
+            string db = Path.Combine(dir, "users.json");
+            File.WriteAllText(db, JsonSerializer.Serialize(new
+            {
+                users = new[] { new { id = "7", template = Template(Finger(1)) }, new { id = "8", template = Template(Finger(0)) } }
+            }));
+            Func<string, JsonElement> identify = probe => Json(Run(Finger(0), "identify", "--probe", probe, "--db", db).Out);
+
+            var ana = identify(Template(Finger(0, 2)));
+            Assert.Equal("OK", ana.GetProperty("result").GetString());
+            Assert.Equal("8", ana.GetProperty("id").GetString());
+            Assert.Equal("7", identify(Template(Finger(1))).GetProperty("id").GetString());
+            var none = identify(Template(Finger(2)));
+            Assert.Equal("NO_MATCH", none.GetProperty("result").GetString());
+            Assert.Equal("", none.GetProperty("id").GetString());
+        }
+
+        [Fact]
+        public void IdentifyApiFindsTheUserAmongThoseTheApiServes()
+        {
+            string rows = JsonSerializer.Serialize(new[]
+            {
+                new { uid = "u1", nombre = "Luis", tpl = Template(Finger(1)) },
+                new { uid = "u2", nombre = "Ana", tpl = Template(Finger(0)) }
+            });
+            using (var api = new UsersApi("{\"data\":" + rows + "}"))
+            {
+                string[] args = { "identifyapi", "--url", api.Url, "--id-key", "uid", "--tpl-key", "tpl", "--auth", "Bearer secreto" };
+                var ok = Json(Run(Finger(0, 2), args).Out);
+                Assert.Equal("Bearer secreto", api.Authorization);
+                Assert.Equal("OK", ok.GetProperty("result").GetString());
+                Assert.Equal("u2", ok.GetProperty("id").GetString());
+                Assert.Equal("Ana", ok.GetProperty("usuario").GetProperty("nombre").GetString());
+                Assert.Equal(Template(Finger(0)), ok.GetProperty("usuario").GetProperty("tpl").GetString());
+
+                Assert.Equal("NO_MATCH", Json(Run(Finger(2), args).Out).GetProperty("result").GetString());
+            }
+        }
+
+        [Fact]
+        public void IdentifyApiReadsEveryWrappingAndWatchesFingerAfterFinger()
+        {
+            string tpl = Template(Finger(0));
+            // base64url sin relleno, como lo devuelven algunas APIs
+            string tplUrl = tpl.Replace('+', '-').Replace('/', '_').TrimEnd('=');
+            foreach (var body in new[] { "{\"items\":[{\"id\":1,\"huella\":\"" + tplUrl + "\"}]}", "[{\"id\":1,\"huella\":\"" + tpl + "\"}]" })
+            using (var api = new UsersApi(body))
+            {
+                var ok = Json(Run(Finger(0, 2), "identifyapi", "--url", api.Url).Out);
+                Assert.Equal("OK", ok.GetProperty("result").GetString());
+                Assert.Equal("1", ok.GetProperty("id").GetString());
+            }
+
+            using (var api = new UsersApi("[{\"id\":1,\"huella\":\"" + tpl + "\"}]"))
+            using (var p = Start(Fingers(Finger(0, 2), Finger(1)), new[] { "identifyapi", "--url", api.Url, "--watch" }))
+            {
+                try
+                {
+                    foreach (var expected in new[] { "OK", "NO_MATCH" })
+                    {
+                        var line = p.StandardOutput.ReadLineAsync();
+                        Assert.True(line.Wait(30000), "watch no imprimió una línea por dedo");
+                        Assert.Equal(expected, Json(line.Result).GetProperty("result").GetString());
+                    }
+                }
+                finally
+                {
+                    p.Kill(true);
+                }
+            }
+        }
+
+        [Fact]
+        public void CommandLineExitCodes()
+        {
+            var (_, stderr, code) = Run(Finger(0));
+            Assert.Equal(64, code);
+            Assert.StartsWith("Uso:", stderr);
+            (_, stderr, code) = Run(Finger(0), "bogus");
+            Assert.Equal(65, code);
+            Assert.StartsWith("Uso:", stderr);
+            (_, stderr, code) = Run(null, "capture");
+            Assert.Equal(2, code);
+            Assert.Equal("NoDevice", stderr.Trim());
+        }
+
         // ======== Helpers ========
+        static JsonElement Json(string stdout) => JsonDocument.Parse(stdout).RootElement;
+
+        static string Template(string finger) => Run(finger, "capture").Out.Trim();
+
         static int BigEndian(byte[] b, int i) => (b[i] << 24) | (b[i + 1] << 16) | (b[i + 2] << 8) | b[i + 3];
 
         // Dedo sintético (espiral de crestas) en PGM; lectura 2 = el mismo dedo, algo desplazado y con ruido
@@ -78,5 +225,38 @@ namespace ZKBridge.Tests
             else psi.Environment["ZKFP_FINGERS"] = fingers;
             return Process.Start(psi);
         }
+    }
+
+    // API de usuarios de la prueba: HttpListener en 127.0.0.1 que sirve un cuerpo JSON
+    sealed class UsersApi : IDisposable
+    {
+        readonly HttpListener listener = new HttpListener();
+        public string Url { get; }
+        public string Authorization { get; private set; }
+
+        public UsersApi(string body)
+        {
+            var tcp = new TcpListener(IPAddress.Loopback, 0);
+            tcp.Start();
+            int port = ((IPEndPoint)tcp.LocalEndpoint).Port;
+            tcp.Stop();
+            Url = $"http://127.0.0.1:{port}/usuarios/";
+            listener.Prefixes.Add(Url);
+            listener.Start();
+            Task.Run(async () =>
+            {
+                while (listener.IsListening)
+                {
+                    var ctx = await listener.GetContextAsync();
+                    Authorization = ctx.Request.Headers["Authorization"];
+                    var bytes = Encoding.UTF8.GetBytes(body);
+                    ctx.Response.ContentType = "application/json";
+                    await ctx.Response.OutputStream.WriteAsync(bytes);
+                    ctx.Response.Close();
+                }
+            });
+        }
+
+        public void Dispose() => listener.Close();
     }
 }
