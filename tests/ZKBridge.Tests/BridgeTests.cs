@@ -96,13 +96,13 @@ namespace ZKBridge.Tests
             string db = Path.Combine(dir, "users.json");
             File.WriteAllText(db, JsonSerializer.Serialize(new
             {
-                users = new[] { new { id = "7", template = Template(Finger(1)) }, new { id = "8", template = Template(Finger(0)) } }
+                users = new[] { new { id = "7", template = Template(Finger(1)) }, new { id = "ana", template = Template(Finger(0)) } }
             }));
             Func<string, JsonElement> identify = probe => Json(Run(Finger(0), "identify", "--probe", probe, "--db", db).Out);
 
             var ana = identify(Template(Finger(0, 2)));
             Assert.Equal("OK", ana.GetProperty("result").GetString());
-            Assert.Equal("8", ana.GetProperty("id").GetString());
+            Assert.Equal("ana", ana.GetProperty("id").GetString());
             Assert.Equal("7", identify(Template(Finger(1))).GetProperty("id").GetString());
             var none = identify(Template(Finger(2)));
             Assert.Equal("NO_MATCH", none.GetProperty("result").GetString());

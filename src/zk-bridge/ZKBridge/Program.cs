@@ -749,10 +749,12 @@ namespace ZKBridge
                                 if (db == IntPtr.Zero) throw new Exception("DBInit failed");
                                 try
                                 {
+                                    var idsPorFid = new Dictionary<int, string>(); // fid -> id del usuario
                                     foreach (var u in root.users)
                                     {
                                         var tpl = FromB64(u.template);
                                         int fid = SafeFid(u.id);
+                                        idsPorFid[fid] = u.id;
                                         int aerr = libzkfpcsharp.zkfp2.DBAdd(db, fid, tpl);
                                         if (aerr != libzkfpcsharp.zkfp.ZKFP_ERR_OK)
                                             throw new Exception($"DBAdd fid={u.id} => {aerr}");
@@ -782,7 +784,7 @@ namespace ZKBridge
 
                                     var dictFinal = new Dictionary<string, object>
                                     {
-                                        ["id"]     = idRet == libzkfpcsharp.zkfp.ZKFP_ERR_OK ? outFid.ToString() : "",
+                                        ["id"]     = idRet == libzkfpcsharp.zkfp.ZKFP_ERR_OK ? idsPorFid[outFid] : "",
                                         ["score"]  = score,
                                         ["result"] = idRet == libzkfpcsharp.zkfp.ZKFP_ERR_OK ? "OK" : "NO_MATCH",
                                         ["den"]    = den
