@@ -132,7 +132,7 @@ namespace ZKBridge.Tests
         }
 
         [Fact]
-        public void IdentifyApiReadsEveryWrappingAndWatchesFingerAfterFinger()
+        public async Task IdentifyApiReadsEveryWrappingAndWatchesFingerAfterFinger()
         {
             string tpl = Template(Finger(0));
             // base64url sin relleno, como lo devuelven algunas APIs
@@ -152,9 +152,8 @@ namespace ZKBridge.Tests
                 {
                     foreach (var expected in new[] { "OK", "NO_MATCH" })
                     {
-                        var line = p.StandardOutput.ReadLineAsync();
-                        Assert.True(line.Wait(30000), "watch no imprimió una línea por dedo");
-                        Assert.Equal(expected, Json(line.Result).GetProperty("result").GetString());
+                        string line = await p.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(30));
+                        Assert.Equal(expected, Json(line).GetProperty("result").GetString());
                     }
                 }
                 finally
