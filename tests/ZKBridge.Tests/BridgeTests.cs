@@ -13,12 +13,14 @@ using Xunit;
 namespace ZKBridge.Tests
 {
     // Ejecuta ZKBridge.exe con mono, como sus llamadores, sobre el lector sustituto (ZKFP_FINGERS)
-    public class BridgeTests
+    public class BridgeTests : IDisposable
     {
         const int W = 80, H = 60;
         static readonly string Exe = typeof(BridgeTests).Assembly
             .GetCustomAttributes<AssemblyMetadataAttribute>().First(a => a.Key == "ZKBridgeExe").Value;
         readonly string dir = Directory.CreateTempSubdirectory("zkbridge").FullName;
+
+        public void Dispose() => Directory.Delete(dir, true);
 
         [Fact]
         public void CaptureGivesTemplateAndWithImageAPngOfTheSensorSize()
