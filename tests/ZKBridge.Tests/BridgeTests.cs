@@ -114,10 +114,11 @@ namespace ZKBridge.Tests
         [Fact]
         public void IdentifyApiFindsTheUserAmongThoseTheApiServes()
         {
+            string anaTpl = Template(Finger(0));
             string rows = JsonSerializer.Serialize(new[]
             {
                 new { uid = "u1", nombre = "Luis", tpl = Template(Finger(1)) },
-                new { uid = "u2", nombre = "Ana", tpl = Template(Finger(0)) }
+                new { uid = "u2", nombre = "Ana", tpl = anaTpl }
             });
             using (var api = new UsersApi("{\"data\":" + rows + "}"))
             {
@@ -127,7 +128,7 @@ namespace ZKBridge.Tests
                 Assert.Equal("OK", ok.GetProperty("result").GetString());
                 Assert.Equal("u2", ok.GetProperty("id").GetString());
                 Assert.Equal("Ana", ok.GetProperty("usuario").GetProperty("nombre").GetString());
-                Assert.Equal(Template(Finger(0)), ok.GetProperty("usuario").GetProperty("tpl").GetString());
+                Assert.Equal(anaTpl, ok.GetProperty("usuario").GetProperty("tpl").GetString());
 
                 Assert.Equal("NO_MATCH", Json(Run(Finger(2), args).Out).GetProperty("result").GetString());
             }
@@ -139,7 +140,8 @@ namespace ZKBridge.Tests
             string tpl = Template(Finger(0));
             // base64url sin relleno, como lo devuelven algunas APIs
             string tplUrl = tpl.Replace('+', '-').Replace('/', '_').TrimEnd('=');
-            foreach (var body in new[] { "{\"items\":[{\"id\":1,\"huella\":\"" + tplUrl + "\"}]}", "[{\"id\":1,\"huella\":\"" + tpl + "\"}]" })
+            string plain = "[{\"id\":1,\"huella\":\"" + tpl + "\"}]";
+            foreach (var body in new[] { "{\"items\":[{\"id\":1,\"huella\":\"" + tplUrl + "\"}]}", plain })
             using (var api = new UsersApi(body))
             {
                 var ok = Json(Run(Finger(0, 2), "identifyapi", "--url", api.Url).Out);
@@ -147,7 +149,7 @@ namespace ZKBridge.Tests
                 Assert.Equal("1", ok.GetProperty("id").GetString());
             }
 
-            using (var api = new UsersApi("[{\"id\":1,\"huella\":\"" + tpl + "\"}]"))
+            using (var api = new UsersApi(plain))
             using (var p = Start(Fingers(Finger(0, 2), Finger(1)), new[] { "identifyapi", "--url", api.Url, "--watch" }))
             {
                 try
