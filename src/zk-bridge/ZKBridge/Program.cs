@@ -355,7 +355,6 @@ namespace ZKBridge
                                 if (string.IsNullOrEmpty(url))
                                     throw new Exception("identifyapi requiere --url <http(s)://...>");
 
-                                Func<Dictionary<string, string>, string> doHttp = hdrs => HttpGet(url, hdrs);
                                 // Decodificador simple (quita lo anterior a la primera coma y decodifica)
                                 Func<string, byte[]> tryDecode = tplB64 =>
                                 {
@@ -382,7 +381,7 @@ namespace ZKBridge
                                     Console.Error.WriteLine("Descargando base desde API...");
                                     var hdrs = new Dictionary<string, string>();
                                     if (!string.IsNullOrEmpty(authHeader)) hdrs["Authorization"] = authHeader;
-                                    string body = doHttp(hdrs);
+                                    string body = HttpGet(url, hdrs);
 
                                     // Soporta array plano, {data:[...]} o {items:[...]}
                                     var root = new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(body);
@@ -568,9 +567,7 @@ namespace ZKBridge
                                     for (int i = 0; i < readings; i++)
                                     {
                                         Console.Error.WriteLine($"Coloque el dedo ({i + 1}/{readings})...");
-                                        var cap = CaptureBoth(dev, 10000);
-                                        var capResult = capturePackToCaptureResult(cap);
-                                        caps.Add(capResult);
+                                        caps.Add(capturePackToCaptureResult(CaptureBoth(dev, 10000)));
                                     }
 
                                     // Matriz de estabilidad (entre pares)
@@ -766,18 +763,16 @@ namespace ZKBridge
                                     int idRet = libzkfpcsharp.zkfp2.DBIdentify(db, probe, ref outFid, ref outScore);
 
                                     // Autodetección de escala como en "verify"
-                                    int rawScore = outScore;
-
                                     // Comparación de control: probe contra sí mismo → máximo alcanzable por el lector
                                     int srrProbe = libzkfpcsharp.zkfp2.DBMatch(db, probe, probe);
                                     double selfMax = Math.Max(1, srrProbe);
                                     double den = manualScale > 0 ? manualScale : selfMax;
 
                                     if (debug)
-                                        Console.Error.WriteLine($"DEBUG raw={rawScore}, selfMax≈{selfMax:F1}, den={den}");
+                                        Console.Error.WriteLine($"DEBUG raw={outScore}, selfMax≈{selfMax:F1}, den={den}");
 
                                     // Normalizar a 0..100 con den autodetectado
-                                    double pct = (rawScore / den) * 100.0;
+                                    double pct = (outScore / den) * 100.0;
                                     if (pct < 0) pct = 0;
                                     if (pct > 100) pct = 100;
                                     int score = (int)Math.Round(pct);
