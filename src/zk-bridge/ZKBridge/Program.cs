@@ -355,23 +355,6 @@ namespace ZKBridge
                                 if (string.IsNullOrEmpty(url))
                                     throw new Exception("identifyapi requiere --url <http(s)://...>");
 
-                                // Decodificador simple (quita lo anterior a la primera coma y decodifica)
-                                Func<string, byte[]> tryDecode = tplB64 =>
-                                {
-                                    try
-                                    {
-                                        if (string.IsNullOrWhiteSpace(tplB64)) return null;
-                                        string s = tplB64.Trim();
-                                        int comma = s.IndexOf(',');
-                                        if (comma >= 0) s = s.Substring(comma + 1);
-                                        return FromB64(s);
-                                    }
-                                    catch
-                                    {
-                                        return null;
-                                    }
-                                };
-
                                 // ---- cache en memoria + refresh
                                 DateTime lastFetch = DateTime.MinValue;
                                 List<BaseRec> baseMem = null;
