@@ -367,7 +367,7 @@ namespace ZKBridge
                                     string body = HttpGet(url, hdrs);
 
                                     // Soporta array plano, {data:[...]} o {items:[...]}
-                                    var root = new System.Web.Script.Serialization.JavaScriptSerializer().DeserializeObject(body);
+                                    var root = json.DeserializeObject(body);
                                     object[] arr = null;
 
                                     if (root is object[] plain) arr = plain;
@@ -494,7 +494,7 @@ namespace ZKBridge
                                     {
                                         var once = doOnce();
                                         if (once != null)
-                                            Console.WriteLine(new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(once));
+                                            Console.WriteLine(json.Serialize(once));
                                         else
                                             Console.WriteLine("{\"result\":\"NO_FINGER\"}"); // fallback si algo falló
 
@@ -508,7 +508,7 @@ namespace ZKBridge
                                             var res = doOnce();
                                             if (res != null)
                                             {
-                                                Console.WriteLine(new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(res));
+                                                Console.WriteLine(json.Serialize(res));
                                                 Console.Out.Flush();
                                             }
                                             System.Threading.Thread.Sleep(100);
