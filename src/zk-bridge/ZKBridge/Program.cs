@@ -450,26 +450,23 @@ namespace ZKBridge
                                         for (int k = 0; k < baseMem.Count; k++)
                                         {
                                             var rec = baseMem[k];
-                                            string id = rec.Id;
-                                            byte[] it = rec.Tpl;
-                                            Dictionary<string, object> row = rec.Row;
 
-                                            int spr = libzkfpcsharp.zkfp2.DBMatch(db, probe, it);
-                                            int srr = libzkfpcsharp.zkfp2.DBMatch(db, it, it);
+                                            int spr = libzkfpcsharp.zkfp2.DBMatch(db, probe, rec.Tpl);
+                                            int srr = libzkfpcsharp.zkfp2.DBMatch(db, rec.Tpl, rec.Tpl);
 
                                             double den = manualScale > 0 ? manualScale : Math.Max(1, (srrProbe + srr) / 2.0);
                                             int pct = (int)Math.Round(Math.Max(0, Math.Min(100, (spr / den) * 100.0)));
 
                                             if (debug)
-                                                Console.Error.WriteLine("DEBUG idx=" + k + " id='" + id + "' raw=" + spr + " srr=" + srr + " den=" + den + " score=" + pct);
+                                                Console.Error.WriteLine("DEBUG idx=" + k + " id='" + rec.Id + "' raw=" + spr + " srr=" + srr + " den=" + den + " score=" + pct);
 
                                             if (pct > best)
                                             {
                                                 best = pct;
-                                                bestId = id;
+                                                bestId = rec.Id;
                                                 bestIdx = k;
                                                 bestDen = den;
-                                                bestRow = row;
+                                                bestRow = rec.Row;
                                             }
                                         }
 
